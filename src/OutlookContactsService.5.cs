@@ -1,0 +1,5 @@
+namespace SelveLor.Services;
+
+public partial class OutlookContactsService : IDisposable
+{
+}
