@@ -1,0 +1,7 @@
+namespace SelveLor.Models;
+
+public enum PhoneSystem
+{
+    Cyteren,
+    Fonaria
+}

@@ -1,0 +1,8 @@
+namespace SelveLor.Models;
+
+public enum SyncDirection
+{
+    Bidirectional,
+    OutlookToCyteren,
+    CyterenToOutlook
+}
