@@ -38,7 +38,7 @@ public class MainForm : Form
         _lstProfiles.DoubleClick += (_, _) => EditProfile();
 
         int top = 12;
-        Button Action(string text, Action click)
+        Button AddButton(string text, Action click)
         {
             var button = new Button { Text = text, Left = 584, Top = top, Width = 200, Height = 28 };
             button.Click += (_, _) => click();
@@ -47,12 +47,12 @@ public class MainForm : Form
         }
         var buttons = new[]
         {
-            Action("Neues Profil...", () => EditProfile(true)),
-            Action("Bearbeiten...", () => EditProfile()),
-            Action("Loeschen", DeleteProfile),
-            Action("Synchronisieren...", SyncProfile),
-            Action("Dubletten zusammenfuehren...", async () => await DedupeAsync()),
-            Action("Einstellungen...", () => { using var dlg = new SettingsForm(); dlg.ShowDialog(this); RefreshAll(); })
+            AddButton("Neues Profil...", () => EditProfile(true)),
+            AddButton("Bearbeiten...", () => EditProfile()),
+            AddButton("Loeschen", DeleteProfile),
+            AddButton("Synchronisieren...", SyncProfile),
+            AddButton("Dubletten zusammenfuehren...", async () => await DedupeAsync()),
+            AddButton("Einstellungen...", () => { using var dlg = new SettingsForm(); dlg.ShowDialog(this); RefreshAll(); })
         };
 
         var lblLog = new Label { Text = "Protokoll:", Left = 12, Top = 212, AutoSize = true };
