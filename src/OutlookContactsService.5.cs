@@ -19,6 +19,18 @@ public partial class OutlookContactsService : IDisposable
     private dynamic GetFolderByPath(string folderPath)
     {
         dynamic olNamespace = GetOutlookApp().GetNamespace("MAPI");
+        try
+        {
+            return FindFolder(olNamespace, folderPath);
+        }
+        finally
+        {
+            System.Runtime.InteropServices.Marshal.ReleaseComObject(olNamespace);
+        }
+    }
+
+    private static dynamic FindFolder(dynamic olNamespace, string folderPath)
+    {
         var parts = (folderPath ?? "").Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0) return olNamespace.GetDefaultFolder(OlFolderContacts);
 
