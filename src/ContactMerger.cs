@@ -126,11 +126,10 @@ namespace SelveLor.Services
             {
                 string vO = f.Get(outlook) ?? "";
                 string vS = f.Get(cyteren) ?? "";
-                // With a null base (first encounter) Get would be called on null, so callers must
-                // pass a snapshot or an object that tolerates this; a side whose base equals its
-                // current value counts as unchanged.
-                string bO = f.Get(baseOutlook) ?? "";
-                string bS = f.Get(baseCyteren) ?? "";
+                // A null base (first encounter) counts as all fields empty, so every filled value
+                // is a change; a side whose base equals its current value counts as unchanged.
+                string bO = (baseOutlook == null ? null : f.Get(baseOutlook)) ?? "";
+                string bS = (baseCyteren == null ? null : f.Get(baseCyteren)) ?? "";
 
                 // Change is measured against each side's own snapshot, so a value edited on one
                 // side only wins even if the other side never saw the old value.

@@ -462,7 +462,11 @@ public class CyterenApiClient : IContactBackend
         var contactAttrs = AttrArray(
             ("NAME", "firstname", contact.FirstName),
             ("SURNAME", "familyname", contact.LastName),
-            ("COMPANY", "company", contact.Company));
+            ("COMPANY", "company", contact.Company),
+            ("JOB_TITLE", "jobtitle", contact.JobTitle),
+            ("SALUTATION", "salutation", contact.Salutation),
+            ("TITLE", "title", contact.Title),
+            ("BIRTHDAY", "birthday", contact.Birthday));
 
         var addressAttrs = AttrArray(
             ("USER_DEFINED", "street", contact.Street),

@@ -33,8 +33,8 @@ public class FonariaApiClient : IContactBackend
     private readonly string _baseUrl;
     private string? _token;
     /// <summary>
-    /// Address book id taken from the most recently parsed contact. Delete uses it because its
-    /// signature carries no book.
+    /// Address book id taken from the most recently parsed contact. Delete falls back to it for a
+    /// contact whose raw data carries no book, because its signature carries no book.
     /// </summary>
     private string? _letztesBuch;
 
@@ -207,10 +207,14 @@ public class FonariaApiClient : IContactBackend
         if (!_rohdaten.TryGetValue(contactId, out var bekannt))
         {
             // The result is discarded. The call matters only because parsing stores the raw JSON
-            // in _rohdaten. If the read fails, bekannt stays null and the update sends no extra
-            // addresses and an empty department.
+            // in _rohdaten. If the read fails, the update is not sent, since it would wipe the
+            // extra addresses and the department on the server.
             await GetContactAsync(contactId, book);
-            _rohdaten.TryGetValue(contactId, out bekannt);
+            if (!_rohdaten.TryGetValue(contactId, out bekannt))
+            {
+                OnDebug?.Invoke($"Aendern von {contactId} abgebrochen: Kontakt nicht lesbar");
+                return null;
+            }
         }
 
         var payload = NachFonaria(contact, bekannt);
@@ -228,12 +232,11 @@ public class FonariaApiClient : IContactBackend
 
     public async Task<bool> DeleteContactAsync(string contactId)
     {
-        // Returns false until some contact has been parsed, since the book comes only from
-        // _letztesBuch.
-        if (_letztesBuch == null) return false;
-        // The request goes to whichever book was parsed last, which may differ from the contact's
-        // own book if several books were read.
-        var response = await _http.DeleteAsync($"{_baseUrl}/addressbooks/{_letztesBuch}/contacts/{contactId}");
+        // The request goes to the contact's own book as read; returns false until some contact
+        // has been parsed, since the book comes only from the raw data or _letztesBuch.
+        var buch = _rohdaten.TryGetValue(contactId, out var roh) ? roh["address_book_id"]?.ToString() ?? _letztesBuch : _letztesBuch;
+        if (buch == null) return false;
+        var response = await _http.DeleteAsync($"{_baseUrl}/addressbooks/{buch}/contacts/{contactId}");
         return response.IsSuccessStatusCode;
     }
 
@@ -372,13 +375,17 @@ public class FonariaApiClient : IContactBackend
         if (!string.IsNullOrWhiteSpace(c.Website)) urls.Add(new JObject { ["value"] = c.Website, ["kind"] = "work" });
 
         var addresses = new JArray();
-        // A work address is sent only if street, city or postal code is set. State or country
+        // The flat fields stand for the address AusFonaria took (the work one, else the first), so
+        // it is sent back with its own kind and not kept a second time from the raw data.
+        var alt = bekannt?["addresses"] as JArray;
+        var flach = alt?.FirstOrDefault(a => a["art"]?.ToString() == "work") ?? alt?.FirstOrDefault();
+        // The address is sent only if street, city or postal code is set. State or country
         // alone is dropped.
         if (!string.IsNullOrWhiteSpace(c.Street) || !string.IsNullOrWhiteSpace(c.City) || !string.IsNullOrWhiteSpace(c.PostalCode))
         {
             addresses.Add(new JObject
             {
-                ["art"] = "work",
+                ["art"] = flach?["art"]?.ToString() ?? "work",
                 ["strasse"] = c.Street ?? "",
                 ["ort"] = c.City ?? "",
                 ["plz"] = c.PostalCode ?? "",
@@ -388,9 +395,9 @@ public class FonariaApiClient : IContactBackend
         }
 
         // Die uebrigen Adressen aus dem Fonaria-Original nicht stillschweigend verwerfen.
-        if (bekannt?["addresses"] is JArray alt)
+        if (alt != null)
             foreach (var a in alt)
-                if (a["art"]?.ToString() != "work") addresses.Add(a.DeepClone());
+                if (a != flach) addresses.Add(a.DeepClone());
 
         return new JObject
         {

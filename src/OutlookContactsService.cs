@@ -18,14 +18,15 @@ namespace SelveLor.Services
         {
             // Any failure, such as an unknown folder path or an automation error, is swallowed and
             // turns into a null result, so callers must check for null.
+            dynamic? contactsFolder = null, folderItems = null, newContact = null;
             try
             {
                 // Ordner abrufen
-                dynamic contactsFolder = GetFolderByPath(folderPath);
+                contactsFolder = GetFolderByPath(folderPath);
 
                 // Neuen Kontakt erstellen
-                dynamic folderItems = contactsFolder.Items;
-                dynamic newContact = folderItems.Add(2); // 2 = olContactItem
+                folderItems = contactsFolder.Items;
+                newContact = folderItems.Add(2); // 2 = olContactItem
 
                 // Kontaktfelder befüllen
                 MapToOutlook(contact, newContact);
@@ -36,13 +37,6 @@ namespace SelveLor.Services
                 // Erstelltes Objekt aktualisieren
                 contact.OutlookEntryId = newContact.EntryID;
 
-                // Ressourcen freigeben
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(newContact);
-                // Release in reverse order of acquisition: the new item, then the Items
-                // collection, then the folder.
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(folderItems);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(contactsFolder);
-
                 // The same instance passed in is returned, now carrying the EntryID that the mail
                 // client assigned on save.
                 return contact;
@@ -51,6 +45,15 @@ namespace SelveLor.Services
             {
                 return null;
             }
+            finally
+            {
+                // Ressourcen freigeben, auch im Fehlerfall
+                if (newContact != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(newContact);
+                // Release in reverse order of acquisition: the new item, then the Items
+                // collection, then the folder.
+                if (folderItems != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(folderItems);
+                if (contactsFolder != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(contactsFolder);
+            }
         }
 
         // Kontakt aktualisieren
@@ -58,13 +61,14 @@ namespace SelveLor.Services
         {
             // Returns null on any failure, including an entryId that no longer resolves to an
             // item.
+            dynamic? olNamespace = null, outlookContact = null;
             try
             {
                 dynamic outlookApp = GetOutlookApp();
-                dynamic olNamespace = outlookApp.GetNamespace("MAPI");
+                olNamespace = outlookApp.GetNamespace("MAPI");
 
                 // Kontakt anhand der EntryID abrufen
-                dynamic outlookContact = olNamespace.GetItemFromID(entryId);
+                outlookContact = olNamespace.GetItemFromID(entryId);
 
                 // Felder aktualisieren
                 MapToOutlook(contact, outlookContact);
@@ -75,12 +79,6 @@ namespace SelveLor.Services
                 // Aktualisiertes Objekt zurückgeben
                 UnifiedContact updatedContact = MapFromOutlook(outlookContact);
 
-                // Ressourcen freigeben
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookContact);
-                // The namespace is released only after the item obtained through it has been
-                // released.
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(olNamespace);
-
                 // The result is read back from the saved item rather than echoing the input, so it
                 // reflects what the mail client actually stored.
                 return updatedContact;
@@ -88,6 +86,14 @@ namespace SelveLor.Services
             catch (Exception)
             {
                 return null;
+            }
+            finally
+            {
+                // Ressourcen freigeben, auch im Fehlerfall
+                if (outlookContact != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookContact);
+                // The namespace is released only after the item obtained through it has been
+                // released.
+                if (olNamespace != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(olNamespace);
             }
         }
 

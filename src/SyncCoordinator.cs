@@ -58,13 +58,13 @@ public class SyncCoordinator
         // Declared before the try so the finally can release it; it stays null if acquisition
         // threw or timed out, and the null-conditional Dispose covers both.
         SyncLock? crossLock = null;
-        var settings = UserSettings.Load();
-        // Log pruning and settings loading happen after the slot is taken but before the try; an
-        // exception here would leave _running at 1 and block every later run in this process.
-        Logger.PruneOlderThan(settings.LogRetentionDays);
-        var sharedDir = settings.SharedDirectory;
         try
         {
+            // Log pruning and settings loading happen inside the try, so the finally frees the
+            // slot even if they throw.
+            var settings = UserSettings.Load();
+            Logger.PruneOlderThan(settings.LogRetentionDays);
+            var sharedDir = settings.SharedDirectory;
             crossLock = await AcquireCrossClientLock(sharedDir, status);
             if (crossLock == null)
             {
@@ -142,9 +142,9 @@ public class SyncCoordinator
             return false;
         }
         SyncLock? crossLock = null;
-        var sharedDir = UserSettings.Load().SharedDirectory;
         try
         {
+            var sharedDir = UserSettings.Load().SharedDirectory;
             crossLock = await AcquireCrossClientLock(sharedDir, status);
             if (crossLock == null)
             {

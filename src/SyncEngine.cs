@@ -378,6 +378,7 @@ public class SyncEngine
                                     LastCyterenHash = updated.GetHash()
                                 });
                                 processedCyterenIds.Add(match.CyterenId);
+                                processedOutlookIds.Add(outlookContact.OutlookEntryId);
                                 unmappedCyteren.Remove(match);
                                 result.Updated++;
                                 Action(result, "Verknuepft (OL->SF): " + outlookContact.DisplayName);
@@ -401,6 +402,7 @@ public class SyncEngine
                                     LastOutlookHash = outlookContact.GetHash(),
                                     LastCyterenHash = created.GetHash()
                                 });
+                                processedOutlookIds.Add(outlookContact.OutlookEntryId);
                                 result.Created++;
                                 Action(result, "Erstellt (OL->SF): " + outlookContact.DisplayName);
                             }

@@ -40,6 +40,10 @@ public class CoreTests
         Assert.Equal(("C1", "Notes", "outlook", "anlage", "Outlook"), (conflict.CyterenId, conflict.FieldKey, conflict.OutlookValue, conflict.CyterenValue, conflict.Winner));
         Assert.Contains("Eva", conflict.ToString());
         Assert.Contains("anlage", conflict.ToString());
+
+        var (first, firstConflicts) = ContactMerger.Merge(null!, null!, outlook, new UnifiedContact { FirstName = "Eva", Company = "Acme", Notes = "anlage" }, outlookWins: false);
+        Assert.Equal(("Hamburg", "Acme", "anlage"), (first.City, first.Company, first.Notes));
+        Assert.Equal("Notes", Assert.Single(firstConflicts).FieldKey);
     }
 
     [Fact]

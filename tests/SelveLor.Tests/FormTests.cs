@@ -100,4 +100,24 @@ public class FormTests : IDisposable
         WaitFor(() => log.Text.Contains("Sync fertig: Beim Start"));
         Assert.NotEqual("", _profiles.GetProfile(profile.Id)!.LastSync);
     }
+
+    [Fact]
+    public void TheSyncWindowStaysOpenWhileItsSyncRuns()
+    {
+        var shared = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        new UserSettings { SharedDirectory = shared }.Save();
+        File.WriteAllText(Path.Combine(shared, "sync.lock"), "anderer Arbeitsplatz");
+        using var form = new SyncProgressForm(SyncTests.NewProfile(_server.Port, password: "falsch"));
+        form.Show();
+        var close = Get<Button>(form, "_btnClose");
+
+        Get<Button>(form, "_btnStart").PerformClick();
+        form.Close();
+        Assert.True(form.Visible);
+
+        File.Delete(Path.Combine(shared, "sync.lock"));
+        WaitFor(() => close.Enabled);
+        form.Close();
+        Assert.False(form.Visible);
+    }
 }

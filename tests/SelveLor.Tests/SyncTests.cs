@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
 using SelveLor.Models;
 using SelveLor.Services;
 using SelveLor.Stubs;
@@ -84,7 +85,7 @@ public class SyncTests : IDisposable
     public async Task BidirectionalSyncCreatesChangesMergesAndDeletes()
     {
         var profile = Profile();
-        var eva = _outlook.CreateContact(new UnifiedContact { FirstName = "Eva", LastName = "Berg", Email = "eva@acme.de", City = "Berlin" }, Kontakte);
+        var eva = _outlook.CreateContact(new UnifiedContact { FirstName = "Eva", LastName = "Berg", Email = "eva@acme.de", City = "Berlin", JobTitle = "Leiterin", Salutation = "Frau", Birthday = "1980-02-03" }, Kontakte);
         var bob = await AddRemote(profile, new UnifiedContact { FirstName = "Bob", LastName = "Kern", PhoneWork = "030 555555" });
 
         var first = await Sync(profile);
@@ -92,7 +93,7 @@ public class SyncTests : IDisposable
         Assert.Equal(2, _profiles.GetMappings(profile.Id).Count);
         Assert.Contains(Outlook(), c => c.FirstName == "Bob" && c.PhoneWork == "030 555555");
         var evaRemote = Assert.Single(await Remote(profile), c => c.FirstName == "Eva");
-        Assert.Equal("Berlin", evaRemote.City);
+        Assert.Equal(("Berlin", "Leiterin", "Frau", "1980-02-03"), (evaRemote.City, evaRemote.JobTitle, evaRemote.Salutation, evaRemote.Birthday));
         Assert.NotEqual("", _profiles.GetProfile(profile.Id)!.LastSync);
 
         eva.City = "Bonn";
@@ -166,6 +167,38 @@ public class SyncTests : IDisposable
         Assert.Equal((2, 0), (result.Created, result.Errors));
         Assert.Contains(Outlook(), c => c.FirstName == "Bob" && c.Email == "bob@x.de");
         Assert.Contains(await Remote(profile), c => c.FirstName == "Eva" && c.PhoneMobile == "0171 1234567" && c.City == "Ulm");
+
+        using var web = new WebClient { BaseAddress = $"http://127.0.0.1:{_server.Port}/api/v1/" };
+        web.Headers["Authorization"] = "Bearer " + JObject.Parse(web.UploadString("auth/login", "{\"username\":\"anna\",\"password\":\"geheim\"}"))["access_token"];
+        var idaId = (string)JObject.Parse(web.UploadString("addressbooks/shared/contacts",
+            "{\"first_name\":\"Ida\",\"department\":\"Einkauf\",\"addresses\":[{\"art\":\"home\",\"ort\":\"Jena\"}]}"))["id"]!;
+        await Sync(profile);
+        var ida = Outlook().Single(c => c.FirstName == "Ida");
+        ida.Email = "ida@x.de";
+        _outlook.UpdateContact(ida.OutlookEntryId, ida);
+        await Sync(profile);
+        var idaRaw = JObject.Parse(web.DownloadString("addressbooks/shared/contacts/" + idaId));
+        Assert.Equal(("ida@x.de", "Einkauf", "home:Jena"), ((string)idaRaw["emails"]![0]!["value"]!, (string)idaRaw["department"]!, string.Join(",", idaRaw["addresses"]!.Select(a => a["art"] + ":" + a["ort"]))));
+
+        using var fonaria2 = new FonariaApiClient(profile.Connection);
+        Assert.True(await fonaria2.LoginAsync());
+        await fonaria2.GetContactsAsync(profile.AddressBook);
+        await fonaria2.CreateContactAsync(new UnifiedContact { FirstName = "Jo" }, books[0]);
+        Assert.True(await fonaria2.DeleteContactAsync(idaId));
+    }
+
+    [Fact]
+    public async Task AnOutlookContactIsLinkedToOnlyOneOfTwoMatchingRemoteContacts()
+    {
+        var profile = Profile();
+        var udo = _outlook.CreateContact(new UnifiedContact { FirstName = "Udo", LastName = "Lang" }, Kontakte);
+        await AddRemote(profile, new UnifiedContact { FirstName = "Udo", LastName = "Lang", City = "Ulm" });
+        await AddRemote(profile, new UnifiedContact { FirstName = "Udo", LastName = "Lang", City = "Bonn" });
+
+        await Sync(profile);
+
+        Assert.Equal(2, Outlook().Count);
+        Assert.Single(_profiles.GetMappings(profile.Id), m => m.OutlookEntryId == udo.OutlookEntryId);
     }
 
     [Fact]

@@ -73,6 +73,8 @@ public class SyncProgressForm : Form
 
         Controls.AddRange(new Control[] { lblInfo, _progressBar, _txtLog, _lblResult, _btnStart, _btnClose });
         CancelButton = _btnClose;
+        // The title bar's close box and Alt+F4 follow the close button.
+        FormClosing += (_, e) => e.Cancel |= e.CloseReason == CloseReason.UserClosing && !_btnClose.Enabled;
     }
 
     private void AppendLog(string message)
