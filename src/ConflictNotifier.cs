@@ -144,12 +144,12 @@ public class ConflictNotifier
             {
                 // Picks the winner side's value: OutlookValue when Winner is "Outlook", otherwise
                 // CyterenValue, including when Winner is empty.
-                var losingVal = string.Equals(n.Winner, "Outlook", StringComparison.OrdinalIgnoreCase)
+                var winningVal = string.Equals(n.Winner, "Outlook", StringComparison.OrdinalIgnoreCase)
                     ? n.OutlookValue : n.CyterenValue;
                 var liveVal = ContactMerger.GetValue(cur, n.FieldKey);
                 // If the contact already holds that value, the notice is marked seen without being
                 // shown.
-                if (ContactMerger.ValuesEqual(n.FieldKey, liveVal, losingVal))
+                if (ContactMerger.ValuesEqual(n.FieldKey, liveVal, winningVal))
                 {
                     seen.Add(n.Id);
                     continue;
