@@ -11,7 +11,7 @@ public class SyncEngine
 
     private void Log(string message) => OnProgress?.Invoke(message);
 
-    private void Action(SyncResult? result, string message)
+    private void LogChange(SyncResult? result, string message)
     {
         Log("  " + message);
         result?.Changes.Add(message);
@@ -127,7 +127,7 @@ public class SyncEngine
                         if (await cyteren.DeleteContactAsync(mapping.CyterenId))
                         {
                             result.Updated++;
-                            Action(result, "Geloescht (OL->SF): " + sc.DisplayName);
+                            LogChange(result, "Geloescht (OL->SF): " + sc.DisplayName);
                         }
                     }
                     else if (profile.SyncDirection == SyncDirection.Bidirectional)
@@ -140,7 +140,7 @@ public class SyncEngine
                             if (await cyteren.DeleteContactAsync(mapping.CyterenId))
                             {
                                 result.Updated++;
-                                Action(result, "Geloescht (OL->SF): " + sc.DisplayName);
+                                LogChange(result, "Geloescht (OL->SF): " + sc.DisplayName);
                             }
                         }
                         else
@@ -179,7 +179,7 @@ public class SyncEngine
                         if (_outlookService.DeleteContact(oc.OutlookEntryId))
                         {
                             result.Updated++;
-                            Action(result, "Geloescht (SF->OL): " + oc.DisplayName);
+                            LogChange(result, "Geloescht (SF->OL): " + oc.DisplayName);
                         }
                     }
                     else if (profile.SyncDirection == SyncDirection.Bidirectional)
@@ -192,7 +192,7 @@ public class SyncEngine
                             if (_outlookService.DeleteContact(oc.OutlookEntryId))
                             {
                                 result.Updated++;
-                                Action(result, "Geloescht (SF->OL): " + oc.DisplayName);
+                                LogChange(result, "Geloescht (SF->OL): " + oc.DisplayName);
                             }
                         }
                         else
@@ -217,7 +217,7 @@ public class SyncEngine
                     var outlookHash = oc.GetHash();
                     var cyterenHash = sc.GetHash();
 
-                    // Ohne Baseline (z.B. nach einem Crash) koennnen wir nicht erkennen,
+                    // Ohne Baseline (z.B. nach einem Crash) koennen wir nicht erkennen,
                     // welche Seite sich geaendert hat -> zuerst nur Baseline setzen.
                     if (string.IsNullOrEmpty(mapping.LastOutlookHash) && string.IsNullOrEmpty(mapping.LastCyterenHash))
                     {
@@ -254,7 +254,7 @@ public class SyncEngine
                                 // Cyteren change next time.
                                 SetBaseline(mapping, oc, updated);
                                 result.Updated++;
-                                Action(result, "Aktualisiert (OL->SF): " + oc.DisplayName);
+                                LogChange(result, "Aktualisiert (OL->SF): " + oc.DisplayName);
                             }
                         }
                     }
@@ -269,7 +269,7 @@ public class SyncEngine
                             {
                                 SetBaseline(mapping, updated, sc);
                                 result.Updated++;
-                                Action(result, "Aktualisiert (SF->OL): " + sc.DisplayName);
+                                LogChange(result, "Aktualisiert (SF->OL): " + sc.DisplayName);
                             }
                         }
                     }
@@ -286,20 +286,20 @@ public class SyncEngine
                             var (merged, conflicts) = ContactMerger.Merge(
                                 mapping.LastOutlook, mapping.LastCyteren, oc, sc, outlookWins: true);
 
-                            var updatedSf = await cyteren.UpdateContactAsync(mapping.CyterenId, merged, profile.AddressBook);
+                            var updatedCyteren = await cyteren.UpdateContactAsync(mapping.CyterenId, merged, profile.AddressBook);
                             // Both sides are written independently; if only one write succeeds,
                             // only that side's baseline is advanced, so the other is seen as
                             // changed again next run.
-                            var updatedOl = _outlookService.UpdateContact(mapping.OutlookEntryId, merged);
+                            var updatedOutlook = _outlookService.UpdateContact(mapping.OutlookEntryId, merged);
 
-                            if (updatedSf != null || updatedOl != null)
+                            if (updatedCyteren != null || updatedOutlook != null)
                             {
-                                if (updatedOl != null) { mapping.LastOutlook = updatedOl; mapping.LastOutlookHash = updatedOl.GetHash(); }
-                                if (updatedSf != null) { mapping.LastCyteren = updatedSf; mapping.LastCyterenHash = updatedSf.GetHash(); }
+                                if (updatedOutlook != null) { mapping.LastOutlook = updatedOutlook; mapping.LastOutlookHash = updatedOutlook.GetHash(); }
+                                if (updatedCyteren != null) { mapping.LastCyteren = updatedCyteren; mapping.LastCyterenHash = updatedCyteren.GetHash(); }
                                 mapping.LastSyncHash = "";
                                 result.Updated++;
                                 foreach (var c in conflicts) result.Conflicts.Add(c);
-                                Action(result, conflicts.Count > 0
+                                LogChange(result, conflicts.Count > 0
                                     ? $"Beidseitig geaendert, zusammengefuehrt ({conflicts.Count} Feld-Konflikt(e), Outlook gewinnt): {oc.DisplayName}"
                                     : "Beidseitig geaendert, zusammengefuehrt: " + oc.DisplayName);
                             }
@@ -312,7 +312,7 @@ public class SyncEngine
                             {
                                 SetBaseline(mapping, oc, updated);
                                 result.Updated++;
-                                Action(result, "Konflikt (OL gewinnt): " + oc.DisplayName);
+                                LogChange(result, "Konflikt (OL gewinnt): " + oc.DisplayName);
                             }
                         }
                         else
@@ -323,7 +323,7 @@ public class SyncEngine
                             {
                                 SetBaseline(mapping, updated, sc);
                                 result.Updated++;
-                                Action(result, "Konflikt (SF gewinnt): " + sc.DisplayName);
+                                LogChange(result, "Konflikt (SF gewinnt): " + sc.DisplayName);
                             }
                         }
                     }
@@ -381,7 +381,7 @@ public class SyncEngine
                                 processedOutlookIds.Add(outlookContact.OutlookEntryId);
                                 unmappedCyteren.Remove(match);
                                 result.Updated++;
-                                Action(result, "Verknuepft (OL->SF): " + outlookContact.DisplayName);
+                                LogChange(result, "Verknuepft (OL->SF): " + outlookContact.DisplayName);
                             }
                         }
                         else
@@ -404,7 +404,7 @@ public class SyncEngine
                                 });
                                 processedOutlookIds.Add(outlookContact.OutlookEntryId);
                                 result.Created++;
-                                Action(result, "Erstellt (OL->SF): " + outlookContact.DisplayName);
+                                LogChange(result, "Erstellt (OL->SF): " + outlookContact.DisplayName);
                             }
                             else
                             {
@@ -438,58 +438,58 @@ public class SyncEngine
                     .Where(c => !string.IsNullOrEmpty(c.OutlookEntryId) && !processedOutlookIds.Contains(c.OutlookEntryId))
                     .ToList();
 
-                foreach (var sfContact in newCyterenContacts)
+                foreach (var cyterenContact in newCyterenContacts)
                 {
                     try
                     {
-                        var match = ContactMatcher.FindMatch(sfContact, availableOutlook);
+                        var match = ContactMatcher.FindMatch(cyterenContact, availableOutlook);
                         if (match != null)
                         {
-                            var updated = _outlookService.UpdateContact(match.OutlookEntryId, sfContact);
+                            var updated = _outlookService.UpdateContact(match.OutlookEntryId, cyterenContact);
                             if (updated != null)
                             {
                                 newMappings.Add(new SyncMapping
                                 {
                                     ProfileId = profile.Id,
                                     OutlookEntryId = match.OutlookEntryId,
-                                    CyterenId = sfContact.CyterenId,
-                                    LastCyteren = sfContact,
+                                    CyterenId = cyterenContact.CyterenId,
+                                    LastCyteren = cyterenContact,
                                     LastOutlook = updated,
-                                    LastCyterenHash = sfContact.GetHash(),
+                                    LastCyterenHash = cyterenContact.GetHash(),
                                     LastOutlookHash = updated.GetHash()
                                 });
                                 processedOutlookIds.Add(match.OutlookEntryId);
                                 availableOutlook.Remove(match);
                                 result.Updated++;
-                                Action(result, "Verknuepft (SF->OL): " + sfContact.DisplayName);
+                                LogChange(result, "Verknuepft (SF->OL): " + cyterenContact.DisplayName);
                             }
                         }
                         else
                         {
                             // An Outlook create that returns null or no EntryID is neither counted
                             // nor logged as an error.
-                            var created = _outlookService.CreateContact(sfContact, profile.OutlookFolderPath);
+                            var created = _outlookService.CreateContact(cyterenContact, profile.OutlookFolderPath);
                             if (created != null && !string.IsNullOrEmpty(created.OutlookEntryId))
                             {
                                 newMappings.Add(new SyncMapping
                                 {
                                     ProfileId = profile.Id,
                                     OutlookEntryId = created.OutlookEntryId,
-                                    CyterenId = sfContact.CyterenId,
-                                    LastCyteren = sfContact,
+                                    CyterenId = cyterenContact.CyterenId,
+                                    LastCyteren = cyterenContact,
                                     LastOutlook = created,
-                                    LastCyterenHash = sfContact.GetHash(),
+                                    LastCyterenHash = cyterenContact.GetHash(),
                                     LastOutlookHash = created.GetHash()
                                 });
                                 result.Created++;
-                                Action(result, "Erstellt (SF->OL): " + sfContact.DisplayName);
+                                LogChange(result, "Erstellt (SF->OL): " + cyterenContact.DisplayName);
                             }
                         }
                     }
                     catch (Exception ex)
                     {
                         result.Errors++;
-                        result.ErrorMessages.Add($"SF->OL {sfContact.DisplayName}: {ex.Message}");
+                        result.ErrorMessages.Add($"SF->OL {cyterenContact.DisplayName}: {ex.Message}");
                     }
                 }
             }
@@ -520,7 +520,7 @@ public class SyncEngine
                             if (await cyteren.DeleteContactAsync(sc.CyterenId))
                             {
                                 result.Updated++;
-                                Action(result, "Geloescht (nur in Cyteren): " + sc.DisplayName);
+                                LogChange(result, "Geloescht (nur in Cyteren): " + sc.DisplayName);
                             }
                         }
                         catch (Exception ex)
@@ -554,7 +554,7 @@ public class SyncEngine
                             if (_outlookService.DeleteContact(oc.OutlookEntryId))
                             {
                                 result.Updated++;
-                                Action(result, "Geloescht (nur in Outlook): " + oc.DisplayName);
+                                LogChange(result, "Geloescht (nur in Outlook): " + oc.DisplayName);
                             }
                         }
                         catch (Exception ex)
