@@ -19,8 +19,7 @@ public class CyterenApiClient : IContactBackend
     public CyterenApiClient(SystemConnection connection)
     {
         _connection = connection;
-        var handler = new HttpClientHandler();
-        _http = new HttpClient(handler);
+        _http = new HttpClient();
         // Every request sends API version header 2.
         _http.DefaultRequestHeaders.Add("X-Version", "2");
         _http.Timeout = TimeSpan.FromSeconds(30);
@@ -186,7 +185,7 @@ public class CyterenApiClient : IContactBackend
         while (true)
         {
             // Books of type central send no filter and request the whole contact list.
-            var query = $"page={page}&pagesize={200}";
+            var query = $"page={page}&pagesize=200";
             if (book.Type == "user" && !string.IsNullOrEmpty(book.UserId))
                 query += $"&userId={book.UserId}";
             if (book.Type == "tag" && !string.IsNullOrEmpty(book.TagId))

@@ -41,8 +41,7 @@ public class FonariaApiClient : IContactBackend
     public FonariaApiClient(SystemConnection connection)
     {
         _connection = connection;
-        var handler = new HttpClientHandler();
-        _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
+        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
         var scheme = connection.UseSsl ? "https" : "http";
         var standardport = (connection.UseSsl && connection.Port == 443) || (!connection.UseSsl && connection.Port == 80);

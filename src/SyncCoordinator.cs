@@ -47,8 +47,7 @@ public class SyncCoordinator
         // Atomic test-and-set: only the caller that sees 0 gets the slot; a second caller returns
         // Skipped at once instead of waiting, so a timer run overlapping a manual run never
         // queues.
-        int slot = Interlocked.CompareExchange(ref _running, 1, 0);
-        if (slot != 0)
+        if (Interlocked.CompareExchange(ref _running, 1, 0) != 0)
         {
             outcome.Skipped = true;
             outcome.SkipReason = "Sync laeuft bereits, bitte warten...";
@@ -135,8 +134,7 @@ public class SyncCoordinator
     {
         // Same process slot as RunAsync, so an exclusive action and a sync exclude each other; it
         // returns false rather than waiting.
-        int slot = Interlocked.CompareExchange(ref _running, 1, 0);
-        if (slot != 0)
+        if (Interlocked.CompareExchange(ref _running, 1, 0) != 0)
         {
             status?.Invoke("Es laeuft bereits ein Sync / eine Aktion - bitte warten.");
             return false;
@@ -179,8 +177,8 @@ public class SyncCoordinator
         {
             // Polls every 3 seconds until the deadline; with a 2-minute limit that is about 40
             // attempts. The holder name is only shown in the status text.
-            var l = SyncLock.TryAcquire(dir, out var holder);
-            if (l != null) return l;
+            var syncLock = SyncLock.TryAcquire(dir, out var holder);
+            if (syncLock != null) return syncLock;
             // The deadline is checked only after a failed try, so at least one attempt is always
             // made even if the clock is already past it.
             if (DateTime.UtcNow >= deadline) return null;
